@@ -6,7 +6,7 @@ using System.IO;
 using System.Reflection;
 using log4net;
 using System.Collections.Generic;
-using System.Data.SqlClient;
+using System.Configuration;
 using System.Net.Mail;
 using bkpuloadgdrive_datalayer;
 using Google.Apis.Auth.OAuth2;
@@ -36,7 +36,7 @@ namespace bkpuloadgdrive
             bool createdNew;
             // The named mutex allows only one instance per machine. The static field keeps it
             // referenced for the life of the process, so the name stays held until exit.
-            mutex = new System.Threading.Mutex(true, ApplicationName, out createdNew);
+            mutex = new System.Threading.Mutex(true, "Global\\" + ApplicationName, out createdNew);
             if (!createdNew)
             {
                 // App is already running! Exit the application.
@@ -58,7 +58,7 @@ namespace bkpuloadgdrive
                 custid = "EvveVo_" + custid;
 
                 using (var stream =
-                    new FileStream(AppDomain.CurrentDomain.BaseDirectory + "Credential\\client_secret.json",
+                    new FileStream(AppDomain.CurrentDomain.BaseDirectory + "Credential/client_secret.json",
                         FileMode.Open, FileAccess.Read))
                 {
                     string credPath = AppDomain.CurrentDomain.BaseDirectory + "Credential";
@@ -79,6 +79,7 @@ namespace bkpuloadgdrive
                 {
                     HttpClientInitializer = credential,
                     ApplicationName = ApplicationName,
+                    BaseUri = ConfigurationManager.AppSettings["DriveBaseUri"],
                 });
 
                 // A 60-minute timeout allows a single large chunk to finish on a slow link without
@@ -425,6 +426,7 @@ namespace bkpuloadgdrive
             {
                 HttpClientInitializer = credential,
                 ApplicationName = ApplicationName,
+                BaseUri = ConfigurationManager.AppSettings["DriveBaseUri"],
             });
 
             service.Files.Delete(archive_folder_id).Execute();
