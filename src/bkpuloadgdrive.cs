@@ -140,6 +140,7 @@ namespace bkpuloadgdrive
                     case "upload":
                         dotask("upload", dr["gi_path"].ToString(), service, dr.Field<string>("gi_uri"));
                         break;
+                    case "uploading":
                     case "pending":
                         dotask("pending", dr["gi_path"].ToString(), service, dr.Field<string>("gi_uri"));
                         break;
@@ -155,7 +156,10 @@ namespace bkpuloadgdrive
             {
                 // Folder ids are resolved only for "upload" rows. A "pending" row resumes a
                 // session whose metadata, including the parent, was fixed when it started.
-                DirectoryStructure(service);
+                if (!DirectoryStructure(service))
+                {
+                    return;
+                }
                 if (file_path.ToLower().Contains("full"))
                 {
                     // For a full backup, everything currently in Backup is moved to Archive first.
@@ -176,7 +180,7 @@ namespace bkpuloadgdrive
                 };
 
                 using (var fileStream = new System.IO.FileStream(filename,
-                        System.IO.FileMode.Open))
+                        System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite, System.IO.FileShare.Read | System.IO.FileShare.Delete))
                 {
                     file_size = fileStream.Length;
                     FilesResource.CreateMediaUpload request = service.Files.Create(fileMetadata, fileStream, "application/zip");
@@ -212,15 +216,14 @@ namespace bkpuloadgdrive
                 objDl.updateStatus(gi_id, "filenotfound", "", "");
             }
         }
-        static void DirectoryStructure(DriveService service)
+        static bool DirectoryStructure(DriveService service)
         {
             folder_id = getfolderid(service, custid, "");
-            // Each step returns early on duplicates. Folder ids not reached keep whatever values
-            // they had from an earlier row.
+            // Each step returns false on duplicates, and the row is then left for the next poll.
             if (folder_id == "error")
             {
                 log.Error("Multiple '" + custid + "' folder found");
-                return;
+                return false;
             }
             else if (folder_id == "")
             {
@@ -232,7 +235,7 @@ namespace bkpuloadgdrive
             if (backup_folder_id == "error")
             {
                 log.Error("Multiple 'Backup' folder found");
-                return;
+                return false;
             }
             else if (backup_folder_id == "")
             {
@@ -244,13 +247,14 @@ namespace bkpuloadgdrive
             if (archive_folder_id == "error")
             {
                 log.Error("Multiple 'Archive' folder found");
-                return;
+                return false;
             }
             else if (archive_folder_id == "")
             {
                 archive_folder_id = createDirectory(service, "Archive", folder_id);
                 log.Info("Backup Folder id : " + archive_folder_id);
             }
+            return true;
         }
         static string getfolderid(DriveService service, string folder_name, string prev_folder_id)
         {
@@ -353,7 +357,7 @@ namespace bkpuloadgdrive
             // Retrieve the existing parents to remove
             var listRequest = service.Files.List();
             // Only non-trashed files directly inside the Backup folder are listed.
-            listRequest.Q = "parents in '" + backup_folder_id + "' and trashed = false";
+            listRequest.Q = "'" + backup_folder_id + "' in parents and trashed = false";
             listRequest.Spaces = "drive";
             listRequest.Fields = "nextPageToken, files(id, name,parents)";
 

@@ -37,7 +37,7 @@ namespace bkpuloadgdrive_datalayer
         {
             var dt = new DataTable();
             using (var con = new NpgsqlConnection(connectionString))
-            using (var da = new NpgsqlDataAdapter("SELECT gi_id, gi_path, gi_status, gi_uri FROM upload WHERE gi_status IN ('upload', 'pending') ORDER BY gi_id", con))
+            using (var da = new NpgsqlDataAdapter("SELECT gi_id, gi_path, gi_status, gi_uri FROM upload WHERE gi_status IN ('upload', 'pending', 'uploading') ORDER BY gi_id", con))
             {
                 da.Fill(dt);
             }

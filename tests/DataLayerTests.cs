@@ -15,14 +15,14 @@ namespace bkpuloadgdrive.tests
         }
 
         [Fact]
-        public void GetPendingGivesTheQueuedAndPendingRowsOldestFirst()
+        public void GetPendingGivesTheQueuedPendingAndUploadingRowsOldestFirst()
         {
             setup.Execute("TRUNCATE upload; INSERT INTO upload (gi_path, gi_status, gi_uri) VALUES ('a.zip', 'completed', NULL), " +
-                "('b.zip', 'pending', 'http://127.0.0.1/s1'), ('c.zip', 'filenotfound', NULL), ('d.zip', 'upload', NULL), ('e.zip', 'uploading', NULL)");
+                "('b.zip', 'pending', 'http://127.0.0.1/s1'), ('c.zip', 'filenotfound', NULL), ('d.zip', 'upload', NULL), ('e.zip', 'uploading', 'http://127.0.0.1/s3')");
             var rows = objDl.getPending().Rows.Cast<DataRow>().ToList();
 
-            Assert.Equal(new[] { "b.zip", "d.zip" }, rows.Select(r => r.Field<string>("gi_path")));
-            Assert.Equal(new[] { "http://127.0.0.1/s1", null }, rows.Select(r => r.Field<string>("gi_uri")));
+            Assert.Equal(new[] { "b.zip", "d.zip", "e.zip" }, rows.Select(r => r.Field<string>("gi_path")));
+            Assert.Equal(new[] { "http://127.0.0.1/s1", null, "http://127.0.0.1/s3" }, rows.Select(r => r.Field<string>("gi_uri")));
         }
 
         [Fact]

@@ -83,25 +83,49 @@ namespace bkpuloadgdrive.tests
             Assert.True(File.Exists(earlier));
         }
 
-        [Fact]
-        public async Task PendingRowResumesItsSessionWithTheMissingBytesOnly()
+        // A row left 'uploading' is one whose run was interrupted after a chunk.
+        [Theory, InlineData("pending"), InlineData("uploading")]
+        public async Task RowLeftPendingOrUploadingResumesItsSessionWithTheMissingBytesOnly(string status)
         {
-            var (zip, bytes) = MakeZip("db_20261205.zip", 25000000);
+            var (zip, bytes) = MakeZip("db_20261205_" + status + ".zip", 25000000);
             // The session as an interrupted run leaves it: its first chunk is on the stand-in.
-            using var http = new HttpClient();
-            var token = JsonDocument.Parse(File.ReadAllText(Path.Combine(setup.ProgramDir, "Credential/Google.Apis.Auth.OAuth2.Responses.TokenResponse-user")));
-            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token.RootElement.GetProperty("access_token").GetString());
+            using var http = Drive();
             var session = (await http.PostAsync("http://127.0.0.1:8766/upload/drive/v3/files?uploadType=resumable",
-                JsonContent.Create(new { name = "db_20261205.zip" }))).Headers.Location.ToString();
+                JsonContent.Create(new { name = Path.GetFileName(zip) }))).Headers.Location.ToString();
             var put = new HttpRequestMessage(HttpMethod.Put, session) { Content = new ByteArrayContent(bytes, 0, 10240000) };
             put.Content.Headers.ContentRange = new ContentRangeHeaderValue(0, 10239999, 25000000);
             await http.SendAsync(put);
 
-            int gi_id = Queue(zip, "pending", session);
+            int gi_id = Queue(zip, status, session);
             setup.RunProgram(() => Status(gi_id) == "completed|100");
 
             Assert.Equal(new[] { "0-10239999/25000000", "*/25000000", "10240000-20479999/25000000", "20480000-24999999/25000000" }, Puts(session));
-            Assert.Equal(bytes, Stored(setup.DriveFiles().Single(f => f.Name == "db_20261205.zip")));
+            Assert.Equal(bytes, Stored(setup.DriveFiles().Single(f => f.Name == Path.GetFileName(zip))));
+        }
+
+        [Fact]
+        public async Task FullBackupIsLeftQueuedWhileTheCustomerFolderHoldsTwoArchives()
+        {
+            int first = Queue(MakeZip("db_20261207.zip", 1000).path);
+            setup.RunProgram(() => Status(first) == "completed|100");
+            using var http = Drive();
+            var customer = setup.DriveFiles().Single(f => f.Name.EndsWith("_" + Setup.CustId));
+            var second = await (await http.PostAsync("http://127.0.0.1:8766/drive/v3/files", JsonContent.Create(new
+                { name = "Archive", mimeType = "application/vnd.google-apps.folder", parents = new[] { customer.Id } }))).Content.ReadFromJsonAsync<DriveFile>();
+            try
+            {
+                var (full, _) = MakeZip("db_full_20261208.zip", 1000);
+                int gi_id = Queue(full), after = Queue(Path.Combine(setup.Work, "db_20261209.zip"), "pending");
+                setup.RunProgram(() => Status(after) == "filenotfound|");
+
+                Assert.Equal("upload|", Status(gi_id));
+                Assert.True(File.Exists(full));
+            }
+            finally
+            {
+                setup.Execute("DELETE FROM upload WHERE gi_status = 'upload'");
+                await http.DeleteAsync("http://127.0.0.1:8766/drive/v3/files/" + second.Id);
+            }
         }
 
         [Fact]
@@ -111,6 +135,14 @@ namespace bkpuloadgdrive.tests
             setup.RunProgram(() => Status(gi_id) == "filenotfound|");
 
             Assert.DoesNotContain(setup.DriveLog.Skip(from), l => l.StartsWith("POST /upload"));
+        }
+
+        HttpClient Drive()
+        {
+            var http = new HttpClient();
+            var token = JsonDocument.Parse(File.ReadAllText(Path.Combine(setup.ProgramDir, "Credential/Google.Apis.Auth.OAuth2.Responses.TokenResponse-user")));
+            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token.RootElement.GetProperty("access_token").GetString());
+            return http;
         }
 
         (string path, byte[] bytes) MakeZip(string name, int size)

@@ -56,8 +56,8 @@ app.MapGet("/drive/v3/files", (string q) =>
         }
         else if ((m = Regex.Match(clause, @"^name contains '(.*)'$")).Success)
             tests.Add(f => f.Name.Contains(m.Groups[1].Value));
-        else if ((m = Regex.Match(clause, @"^(?:'(.*)' in parents|parents in '(.*)')$")).Success)
-            tests.Add(f => f.Parents.Contains(m.Groups[1].Value + m.Groups[2].Value));
+        else if ((m = Regex.Match(clause, @"^'(.*)' in parents$")).Success)
+            tests.Add(f => f.Parents.Contains(m.Groups[1].Value));
         else if (!Regex.IsMatch(clause, @"^trashed\s*=\s*false$"))
             return Error(400, "Invalid Value: " + clause);
     }
