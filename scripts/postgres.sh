@@ -8,7 +8,11 @@ if [ ! -x /usr/lib/postgresql/15/bin/postgres ]; then
     DEBIAN_FRONTEND=noninteractive apt-get install -y -q postgresql-15
 fi
 [ -n "$(pg_lsclusters -h 15 main 2>/dev/null)" ] || pg_createcluster 15 main
-pg_ctlcluster 15 main status >/dev/null || pg_ctlcluster 15 main start
+if ! runuser -u postgres -- pg_isready -q; then
+    # a server killed without a shutdown leaves its pid and socket lock files behind
+    rm -f /var/lib/postgresql/15/main/postmaster.pid /var/run/postgresql/.s.PGSQL.5432*
+    pg_ctlcluster 15 main start
+fi
 runuser -u postgres -- psql -q -c "ALTER USER postgres PASSWORD 'postgres'"
 if [ -z "$(runuser -u postgres -- psql -Atc "SELECT 1 FROM pg_database WHERE datname = 'bkpuloadgdrive'")" ]; then
     runuser -u postgres -- createdb bkpuloadgdrive
