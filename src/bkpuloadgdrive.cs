@@ -7,7 +7,6 @@ using System.Reflection;
 using log4net;
 using System.Collections.Generic;
 using System.Configuration;
-using System.Net.Mail;
 using bkpuloadgdrive_datalayer;
 using Google.Apis.Auth.OAuth2;
 using Google.Apis.Drive.v3;
