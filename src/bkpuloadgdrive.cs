@@ -186,7 +186,7 @@ namespace bkpuloadgdrive
                     // Each request carries 10,240,000 bytes. A 25,000,000-byte file goes up in
                     // three chunks.
                     request.ChunkSize = 10240 * 1000; // 10 mb
-                    request.UploadSessionData += Session_ProgressChanged;
+                    request.UploadSessionData += Upload_SessionData;
                     request.ProgressChanged += Upload_ProgressChanged;
                     request.ResponseReceived += Upload_ResponseReceived;
                     // "pending" means a session URI was stored earlier. Any other status starts a
@@ -195,7 +195,7 @@ namespace bkpuloadgdrive
                     {
                         Uri myUri = new Uri(uri);
                         // This continues the session whose URI was saved by
-                        // Session_ProgressChanged. Only the bytes the server has not yet confirmed
+                        // Upload_SessionData. Only the bytes the server has not yet confirmed
                         // are sent again.
                         request.Resume(myUri);
                     }
@@ -375,7 +375,7 @@ namespace bkpuloadgdrive
             }
         }
 
-        static void Session_ProgressChanged(Google.Apis.Upload.IUploadSessionData obj)
+        static void Upload_SessionData(Google.Apis.Upload.IUploadSessionData obj)
         {
             log.Info("ses id : " + obj.UploadUri);
             //location header contains resumable session uri
