@@ -255,7 +255,7 @@ namespace bkpuloadgdrive
             }
             return true;
         }
-        static string getfolderid(DriveService service, string folder_name, string prev_folder_id)
+        static string getfolderid(DriveService service, string folder_name, string parent_folder_id)
         {
             string folderid = "";
             Google.Apis.Drive.v3.Data.FileList fileList = null;
@@ -283,7 +283,7 @@ namespace bkpuloadgdrive
                 listRequest = service.Files.List();
                 // Archive and Backup are looked up only inside the given parent, so same-named
                 // folders elsewhere on the drive are ignored.
-                listRequest.Q = "mimeType='application/vnd.google-apps.folder' and name contains '" + folder_name + "' and trashed = false and '" + prev_folder_id + "' in parents";
+                listRequest.Q = "mimeType='application/vnd.google-apps.folder' and name contains '" + folder_name + "' and trashed = false and '" + parent_folder_id + "' in parents";
                 listRequest.Spaces = "drive";
                 listRequest.Fields = "nextPageToken, files(id, name)";
                 fileList = listRequest.Execute();
@@ -291,7 +291,7 @@ namespace bkpuloadgdrive
             else if (folder_name.Equals("Backup"))
             {
                 listRequest = service.Files.List();
-                listRequest.Q = "mimeType='application/vnd.google-apps.folder' and name contains '" + folder_name + "' and trashed = false and '" + prev_folder_id + "' in parents";
+                listRequest.Q = "mimeType='application/vnd.google-apps.folder' and name contains '" + folder_name + "' and trashed = false and '" + parent_folder_id + "' in parents";
                 listRequest.Spaces = "drive";
                 listRequest.Fields = "nextPageToken, files(id, name)";
                 fileList = listRequest.Execute();
@@ -312,7 +312,7 @@ namespace bkpuloadgdrive
             return folderid;
         }
 
-        static string createDirectory(DriveService service, string folder_name, string prev_folder_id)
+        static string createDirectory(DriveService service, string folder_name, string parent_folder_id)
         {
             Google.Apis.Drive.v3.Data.File fileMetadata = null;
             if (folder_name.Contains("EvveVo"))
