@@ -433,10 +433,10 @@ namespace bkpuloadgdrive
             });
 
             service.Files.Delete(archive_folder_id).Execute();
-            string fgr = getfolderid(service, "EvveVo", "");
-            if (fgr != "")
+            string prefix_folder_id = getfolderid(service, "EvveVo", "");
+            if (prefix_folder_id != "")
             {
-                service.Files.Delete(fgr).Execute();
+                service.Files.Delete(prefix_folder_id).Execute();
             }
 
         }
