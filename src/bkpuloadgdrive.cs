@@ -193,11 +193,10 @@ namespace bkpuloadgdrive
                     // new upload.
                     if (status.Equals("pending"))
                     {
-                        Uri myUri = new Uri(uri);
                         // This continues the session whose URI was saved by
                         // Upload_SessionData. Only the bytes the server has not yet confirmed
                         // are sent again.
-                        request.Resume(myUri);
+                        request.Resume(new Uri(uri));
                     }
                     else
                     {
@@ -405,7 +404,7 @@ namespace bkpuloadgdrive
             {
                 // Example: 5,120,000 of 20,480,000 bytes gives 25. Ceiling rounds any partial
                 // percent up, so the value reaches 100 only when all bytes are sent.
-                objDl.updateStatus(gi_id, "uploading", "", Math.Ceiling(((double)obj.BytesSent / file_size) * 100).ToString());
+                objDl.updateStatus(gi_id, "uploading", "", Math.Ceiling((obj.BytesSent / file_size) * 100).ToString());
             }
         }
 
