@@ -137,11 +137,11 @@ namespace bkpuloadgdrive
                 switch (dr["gi_status"].ToString())
                 {
                     case "upload":
-                        dotask("upload", dr["gi_path"].ToString(), service, dr.Field<string>("gi_uri"));
+                        dotask("upload", file_path, service, dr.Field<string>("gi_uri"));
                         break;
                     case "uploading":
                     case "pending":
-                        dotask("pending", dr["gi_path"].ToString(), service, dr.Field<string>("gi_uri"));
+                        dotask("pending", file_path, service, dr.Field<string>("gi_uri"));
                         break;
                 }
             }
